@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -76,17 +77,21 @@ public class DeskTests
     }
 
     [Fact]
-    public void NavigationOutsideTheOriginIsCancelled()
+    public void NavigationsAndPopupsStayOnTheOrigin()
     {
         var desk = Start(new List<string>());
         var cancelled = new List<bool>();
+        var handled = new List<bool>();
         Ui(() =>
         {
             Core(desk).NavigationStarting += (s, e) => cancelled.Add(e.Cancel);
+            Core(desk).NewWindowRequested += (s, e) => handled.Add(e.Handled);
             Core(desk).Navigate("https://attacker.example/");
+            Call(Core(desk), "RequestNewWindow", "http://erp.tradedesk.example/orders");
         });
         Until(() => cancelled.Count == 1);
-        Assert.True(cancelled[0]);
+        Assert.Equal(new[] { true }, cancelled);
+        Assert.Equal(new[] { true }, handled);
         Ui(desk.Close);
     }
 
@@ -106,6 +111,61 @@ public class DeskTests
         post("https://erp.tradedesk.example/", "user:admin");
         post("https://erp.tradedesk.example/", "tool:monitor");
         Until(() => Get<Label>(desk, "status").Text == "煤炉监控加载失败。 请重新登录");
+        Dock(desk);
+        post("https://erp.tradedesk.example/", "user:guest");
+        Assert.Equal(1, released);
+        Ui(desk.Close);
+    }
+
+    // A docked tool as Attach leaves it: a tab whose Tag counts a release and removes the tab.
+    static int released;
+    static void Dock(Form desk)
+    {
+        released = 0;
+        Ui(() =>
+        {
+            var tabs = Get<TabControl>(desk, "tabs");
+            var tab = new TabPage("tool");
+            tab.Tag = (Action)(() => { released++; tabs.TabPages.Remove(tab); });
+            tabs.TabPages.Add(tab);
+            tabs.SelectedTab = tab;
+        });
+    }
+
+    [Fact]
+    public void CloseReleasesEveryToolAndTheTrayIcon()
+    {
+        var desk = Start(new List<string>());
+        Dock(desk);
+        Ui(desk.Close);
+        Assert.Equal(1, released);
+        Assert.False(Get<NotifyIcon>(desk, "tray").Visible);
+    }
+
+    // Needs the ERP stand-in (stubs/erp-up.sh): no key signs its manifest, so both end at the signature check.
+    [Fact]
+    public void ToolbarUpdateCheckAndToolLoadReachTheManifest()
+    {
+        var desk = Start(new List<string>());
+        var status = Get<Label>(desk, "status");
+        var starts = new List<string>();
+        Dock(desk);
+        Ui(() =>
+        {
+            Core(desk).NavigationStarting += (s, e) => starts.Add(e.Uri);
+            var bar = desk.Controls.OfType<ToolStrip>().Single();
+            bar.Items[0].PerformClick();
+            Assert.Equal(0, Get<TabControl>(desk, "tabs").SelectedIndex);
+            bar.Items[1].PerformClick();
+            status.Text = "";
+            bar.Items[2].PerformClick();
+        });
+        Assert.Equal(new[] { "https://erp.tradedesk.example/" }, starts);
+        Until(() => status.Text == "更新检查未完成，保留当前版本。 版本签名错误，已停止更新。");
+        Ui(() => Core(desk).Navigate("https://erp.tradedesk.example/?uid=alice"));
+        Until(() => Core(desk).Source.EndsWith("alice"));
+        Ui(() => { Call(Core(desk), "PostWebMessage", "user:admin"); Call(Core(desk), "PostWebMessage", "tool:monitor"); });
+        Until(() => status.Text == "煤炉监控加载失败。 版本签名错误，已停止更新。");
         Ui(desk.Close);
     }
 }

@@ -70,20 +70,30 @@ public class PartsTests
         Assert.Equal(0, followed);
     }
 
+    static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
+    // Runs the built installer as a user would, in the folder given, which also stands for the user's data folder.
+    static int Setup(string folder, string flag)
+    {
+        string setup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LorlavanSetup.exe");
+        var start = new ProcessStartInfo(Mono ? "mono" : setup, (Mono ? "\"" + setup + "\" " : "") + flag) { WorkingDirectory = folder, UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
+        using (var p = Process.Start(start))
+        {
+            Assert.True(p.WaitForExit(60000));
+            return p.ExitCode;
+        }
+    }
+
+    static string NewFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName; }
+
     [Fact]
     public void SetupTestInstallsANewFolderEachRun()
     {
-        string setup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LorlavanSetup.exe");
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        bool mono = Type.GetType("Mono.Runtime") != null;
+        string folder = NewFolder();
         for (int run = 1; run <= 2; run++)
         {
-            using (var p = Process.Start(new ProcessStartInfo(mono ? "mono" : setup, (mono ? "\"" + setup + "\" " : "") + "--test") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
-            {
-                string err = p.StandardError.ReadToEnd(); p.WaitForExit(); Assert.True(p.ExitCode == 0, err);
-                Assert.Equal(0, p.ExitCode);
-            }
+            Assert.Equal(0, Setup(folder, "--test"));
             var versions = Directory.GetDirectories(Path.Combine(folder, "setup-test"));
             Assert.Equal(run, versions.Length);
             foreach (var version in versions)
@@ -93,5 +103,15 @@ public class PartsTests
                 Assert.Equal("Lorlavan", AssemblyName.GetAssemblyName(Path.Combine(version, "Lorlavan.exe")).Name);
             }
         }
+    }
+
+    [Fact]
+    public void SetupUpdateInstallsForTheUserWithoutABox()
+    {
+        string folder = NewFolder();
+        // Mono cannot activate WScript.Shell for the desktop shortcut, the step after the files are in place.
+        Assert.Equal(Mono ? 1 : 0, Setup(folder, "--update"));
+        var version = Assert.Single(Directory.GetDirectories(Path.Combine(folder, "LorlavanERP", "versions")));
+        Assert.True(File.Exists(Path.Combine(version, "Lorlavan.exe")));
     }
 }
