@@ -241,7 +241,7 @@ internal class Desk : Form {
   // process exits.
   for (int i = 0; i < 80 && !proc.HasExited; i++) { await Task.Delay(250); proc.Refresh(); w = proc.MainWindowHandle; if (w != IntPtr.Zero) break; }
   // Without a window, a role or the form, the tool keeps running as its own window.
-  if (w == IntPtr.Zero || !authorized || IsDisposed) { status.Text = label + "已请求独立启动，请查看任务栏。"; return; }
+  if (w == IntPtr.Zero || !authorized || IsDisposed) { proc.Dispose(); status.Text = label + "已请求独立启动，请查看任务栏。"; return; }
   var tab = new TabPage(label) { Name = exe };
   var panel = new Panel { Dock = DockStyle.Fill };
   var exit = new Button { Text = "转为独立窗口", Dock = DockStyle.Top, Height = 32 };
