@@ -19,7 +19,7 @@ feed=$1
 if [ -z "$feed" ]; then
     feed=$state/feed
     mkdir -p $feed
-    cp "$here/../002_part/bin/Debug/net48/LorlavanSetup.exe" $feed/
+    cp "$here/../LorlavanSetup/bin/Debug/net48/LorlavanSetup.exe" $feed/
     echo "{\"version\": \"2.0.1\", \"sha256\": \"$(sha256sum $feed/LorlavanSetup.exe | cut -c1-64)\"}" > $feed/release.json
     openssl rand 384 > $feed/release.sig
 fi
