@@ -4,7 +4,6 @@
  */
 using System;
 using System.Net;
-using System.Security.Cryptography;
 sealed class Connection : WebClient {
     protected override WebRequest GetWebRequest(Uri address) {
         var request = (HttpWebRequest)base.GetWebRequest(address);

@@ -27,7 +27,7 @@ public class Release {
             return BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
     }
     public static Release Validate(byte[] json, byte[] sig) {
-        using (var rsa = new RSACryptoServiceProvider(new CspParameters(24) { }))
+        using (var rsa = new RSACryptoServiceProvider(new CspParameters(24)))
         {
             // Keeps the imported public key out of any persisted key container.
             rsa.PersistKeyInCsp = false;
