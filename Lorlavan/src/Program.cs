@@ -27,7 +27,7 @@ internal class Desk : Form {
  /// must not end in one.
  /// </summary>
  const string Origin = "https://erp.tradedesk.example";
- const string Feed = "https://erp.tradedesk.example/desktop/";
+ const string Feed = Origin + "/desktop/";
  const string VersionName = "2.0.0";
  [DllImport("user32.dll", SetLastError = true)] static extern IntPtr SetParent(IntPtr child, IntPtr parent);
  [DllImport("user32.dll")] static extern bool MoveWindow(IntPtr w, int x, int y, int width, int height, bool paint);
@@ -57,7 +57,7 @@ internal class Desk : Form {
  }
 
  Desk() {
-  Text = "远帆跨境 ERP  ·  2.0.0"; Font = new Font("Microsoft YaHei UI", 10);
+  Text = "远帆跨境 ERP  ·  " + VersionName; Font = new Font("Microsoft YaHei UI", 10);
   Width = 1420; Height = 920; WindowState = FormWindowState.Maximized;
   // Per-user folder that holds the browser profile, the device id, the downloaded installers and
   // the extracted tools.
@@ -126,7 +126,7 @@ internal class Desk : Form {
     if (authorized && (msg == "tool:monitor" || msg == "tool:operator")) await Tool(msg.Substring(5));
    };
    core.NavigationCompleted += (o, e) => { if (!e.IsSuccess) status.Text = "工作台未连接，请检查网络，稍后点击刷新网页"; };
-   web.CoreWebView2.Navigate("https://erp.tradedesk.example/"); status.Text = "ERP " + VersionName + "  ·  业务数据与网页同步"; timer.Start();
+   core.Navigate(Origin + "/"); status.Text = "ERP " + VersionName + "  ·  业务数据与网页同步"; timer.Start();
    await UpdateClient(false);
   } catch (Exception e) { MessageBox.Show("请检查 WebView2 运行环境和用户目录权限。\n" + e.Message, "客户端启动失败"); Close(); }
  }
@@ -190,7 +190,7 @@ internal class Desk : Form {
     // Forwarding the session cookie makes the version endpoint return the uid of the logged-in
     // account.
     c.Headers[HttpRequestHeader.Cookie] = "__Host-erp=" + auth.Value;
-    var json = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await c.DownloadStringTaskAsync("https://erp.tradedesk.example/api/version"));
+    var json = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await c.DownloadStringTaskAsync(Origin + "/api/version"));
     string uid = json["uid"].ToString();
     // uid becomes a folder name, so only ASCII letters and digits are accepted.
     if (!System.Text.RegularExpressions.Regex.IsMatch(uid, "^[a-zA-Z0-9]+$")) throw new Exception("账号无效");
