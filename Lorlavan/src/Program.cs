@@ -185,7 +185,7 @@ internal class Desk : Form {
    var auth = cookies.FirstOrDefault(x => x.Name == "__Host-erp" && x.IsHttpOnly && x.IsSecure);
    if (auth == null) throw new Exception("请重新登录");
    var manifest = await Manifest();
-   string hash = monitor ? manifest.monitorHash : manifest.operatorHash, path = monitor ? manifest.monitorPath : manifest.operatorPath, exe = monitor ? manifest.monitorExe : manifest.operatorExe;
+   string hash = monitor ? manifest.monitorHash : manifest.operatorHash, path = monitor ? manifest.monitorPath : manifest.operatorPath, exeHash = monitor ? manifest.monitorExe : manifest.operatorExe;
    using (var c = new Connection()) {
     // Forwarding the session cookie makes the version endpoint return the uid of the logged-in
     // account.
@@ -215,7 +215,7 @@ internal class Desk : Form {
     }
     // The executable's hash is checked on every open, not only after a download.
     string sha = await Task.Run(() => Release.Hash(file));
-    if (sha != exe) throw new Exception("本地程序校验失败，请联系管理员");
+    if (sha != exeHash) throw new Exception("本地程序校验失败，请联系管理员");
     var fresh = await web.CoreWebView2.CookieManager.GetCookiesAsync(Origin + "/");
     // The cookie and the role are checked again after the slow steps. A changed session aborts
     // before launch.
